@@ -82,6 +82,12 @@ public sealed record PropuestaCorreo
             : $"{{\"documento\":{DocumentoJson}}}";
 }
 
+/// <summary>Una variable de la plantilla tal como se le envía al modelo: su clave y su etiqueta saneada, o null.</summary>
+public sealed record VariableAsistente(string Clave, string? Etiqueta);
+
+/// <summary>Un mensaje de la conversación con el modelo de IA: su rol («system» o «user») y su texto.</summary>
+public sealed record MensajeAsistente(string Rol, string Contenido);
+
 /// <summary>
 /// Asistente hacia el modelo de IA. Valida las peticiones y construye los mensajes y el formato de la respuesta.
 /// No sabe nada del transporte.
