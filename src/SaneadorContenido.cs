@@ -294,7 +294,8 @@ public static partial class SaneadorContenido
                 {
                     // br writes its newline immediately instead of going through the pending
                     // count, so consecutive br elements add up.
-                    sb.Append('\n');
+                    if (!plano)
+                        sb.Append('\n');
                     continue;
                 }
 
