@@ -110,19 +110,19 @@ public static partial class SaneadorContenido
         // Prefixing "<body>" forces the fragment into the body, so leading content is not hoisted
         // into an implicit head and Body is never null.
         var doc = parser.ParseDocument("<body>" + html);
-        var quitaPelo = doc.Body!;
+        var cuerpo = doc.Body!;
 
         // object y embed no están en ninguna whitelist y su contenido al interior es un
         // vector clásico (imagen//src=x onerror=...>): se retiran antes de la limpieza
         // (criterio fijo: XSS-1). img no hay que tocarlo: se cae solo por no estar en la
         // lista de formatos.
-        foreach (var peligroso in quitaPelo.QuerySelectorAll(
+        foreach (var peligroso in cuerpo.QuerySelectorAll(
             "script,style,noscript,template,iframe,object,embed,title,textarea").ToList())
             peligroso.Remove();
 
         // The sanitizer reparses the serialized body, so elements removed above never reach it and
         // the returned document's body holds only allowed nodes.
-        var salida = s.SanitizeDom(quitaPelo.InnerHtml).Body!;
+        var salida = s.SanitizeDom(cuerpo.InnerHtml).Body!;
 
         // Styles are set after sanitizing because the sanitizer would strip them; setting rather
         // than appending overwrites any prior value, which keeps a second pass identical.
