@@ -4,7 +4,7 @@ using Ganss.Xss;
 
 namespace Zenvaren.PlantillasCorreo;
 
-/// <summary>Tipo de una variable del catalogo (<b>CORE-T2-N27</b>).</summary>
+/// <summary>Tipo de una variable del catalogo.</summary>
 /// <remarks>
 /// Los valores numericos viajan en el contrato del motor de reglas y su JSON: no se
 /// renumeran. Un tipo nuevo va al final.
@@ -14,21 +14,21 @@ public enum TipoVariable
     /// <summary>Texto escapado al combinar.</summary>
     Texto = 0,
 
-    /// <summary>Destino de enlace: la gestion deriva el texto exacto (CORE-T2-N24).</summary>
+    /// <summary>Destino de enlace: la gestion deriva el texto exacto.</summary>
     Enlace = 1,
 
-    /// <summary>Fecha, a formatear por la gestion (<b>CORE-T2-N39</b>).</summary>
+    /// <summary>Fecha, a formatear por la gestion.</summary>
     Fecha = 2,
 
-    /// <summary>Importe, a formatear por la gestion (<b>CORE-T2-N39</b>).</summary>
+    /// <summary>Importe, a formatear por la gestion.</summary>
     Importe = 3,
 
-    /// <summary>Numero, a formatear por la gestion (<b>CORE-T2-N39</b>).</summary>
+    /// <summary>Numero, a formatear por la gestion.</summary>
     Numero = 4,
 
     /// <summary>
-    /// HTML del editor WYSIWYG de la tarea. Lo saneara la gestion antes de entrar a
-    /// <b>CORE-T1-C8</b>; aqui llega tal cual (<b>CORE-T2-N25</b>).
+    /// HTML del editor WYSIWYG de la tarea. Lo saneara la gestion antes de combinarla;
+    /// aqui llega tal cual.
     /// </summary>
     ContenidoEnriquecido = 5
 }
@@ -40,21 +40,20 @@ public enum TipoVariable
 /// <para>
 /// La clave sale del <b>catalogo de variables de tarea</b> del propio proyecto, que no
 /// pasa por aqui: el core combina por la clave del <c>CampoPeticion</c>; saber de que
-/// tabla viene es deber del paso que prepara el combina, de la gestion y ajeno al core
-/// (<b>CORE-T2-N28</b>).
+/// tabla viene es deber del paso que prepara el combina, de la gestion y ajeno al core.
 /// </para>
 /// <para>
 /// El <c>Tipo</c> si determina el tratamiento: <c>ContenidoEnriquecido</c> lo sanea la
-/// gestion y un enlace lleva derivado <b>CORE-T2-N24</b>. Ese sanear es tambien el cerco
-/// por el que el HTML de una variable del editor sobrevive al escapado (<b>CORE-T1-C38</b>).
+/// gestion y un enlace lleva su texto derivado. Ese sanear es tambien el cerco
+/// por el que el HTML de una variable del editor sobrevive al escapado.
 /// </para>
 /// </remarks>
 /// <param name="Clave"><c>CampoPeticion.Clave</c>: la llave del combina.</param>
 /// <param name="Etiqueta">Nombre en pantalla, p. ej. "Importe adjudicado".</param>
 /// <param name="Tipo">Como tratarla al combinar.</param>
-/// <param name="Ejemplo">Valor de ejemplo de la vista previa (<b>CORE-T2-N35</b>).</param>
+/// <param name="Ejemplo">Valor de ejemplo de la vista previa.</param>
 /// <param name="Grupo">Agrupacion en la pantalla de gestion.</param>
-/// <param name="Descripcion">Ayuda puntual. El pie (<b>CORE-T2-N29</b>) lo cubren Id y Nombre.</param>
+/// <param name="Descripcion">Ayuda puntual. El pie lo cubren Id y Nombre.</param>
 public sealed record VariableCatalogo(
     string Clave,
     string Etiqueta,
@@ -80,7 +79,7 @@ public enum FormatoImagen
 /// Formatos gramaticales permitidos para el contenido enriquecido. La imagen
 /// ("https-only") no entra: los mail clients la bloquean sin permiso del usuario y abre la
 /// puerta al pixel de seguimiento, que se pierde silenciosamente sin ningún aviso al
-/// usuario (criterios fijos: XSS-1, SAN-V2-A1).
+/// usuario.
 /// </summary>
 [Flags]
 public enum FormatoPermitido

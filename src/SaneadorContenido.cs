@@ -22,20 +22,18 @@ public static partial class SaneadorContenido
     private const string ColorPorDefecto = "#175F6C";
 
     /// <summary>
-    /// Tamaño máximo de HTML antes del saneo (524288). Por encima se devuelve vacío
-    /// (criterio fijo: XSS-1).
+    /// Tamaño máximo de HTML antes del saneo (524288). Por encima se devuelve vacío.
     /// </summary>
     public const int TamanoMaximo = 524288;
 
     /// <summary>
-    /// Nº máximo de etiquetas antes del saneo (10000). Por encima se devuelve vacío
-    /// (criterio fijo: XSS-1).
+    /// Nº máximo de etiquetas antes del saneo (10000). Por encima se devuelve vacío.
     /// </summary>
     private const int EtiquetasMaximas = 10000;
 
     /// <summary>
-    /// Profundidad máxima del arbol para el aplanado (criterio fijo:
-    /// <b>SAN-V2-A21</b>): más allá el árbol se recorre plano y sin saltos de línea.
+    /// Profundidad máxima del arbol para el aplanado: más allá el árbol se
+    /// recorre plano y sin saltos de línea.
     /// </summary>
     private const int ProfundidadMaxima = 256;
 
@@ -49,10 +47,10 @@ public static partial class SaneadorContenido
     /// texto exacto del destino y color de marca en line con el color validado.
     /// </summary>
     /// <remarks>
-    /// Idempotente: <c>Sanear(Sanear(x)) == Sanear(x)</c> (criterio fijo: <b>SAN-V2-A12</b>).
-    /// Criterio fijo: XSS-1 — si el HTML excede el tamaño o el nº de etiquetas máximo devuelve "".
+    /// Idempotente: <c>Sanear(Sanear(x)) == Sanear(x)</c>.
+    /// Si el HTML excede el tamaño o el nº de etiquetas máximo devuelve "".
     /// </remarks>
-    /// <exception cref="ArgumentNullException"><paramref name="html"/> es null (criterio fijo: SAN-V2-E11).</exception>
+    /// <exception cref="ArgumentNullException"><paramref name="html"/> es null.</exception>
     public static string Sanear(string html, FormatoPermitido formatos, string colorEnlace = ColorPorDefecto)
     {
         // Null is rejected before any other check, so an empty string is the only input that
@@ -68,12 +66,10 @@ public static partial class SaneadorContenido
 
         var s = new HtmlSanitizer
         {
-            // Las etiquetas no permitidas se sustituyen por su contenido
-            // (criterios fijos: SAN-V2-A5, SAN-V2-A17).
+            // Las etiquetas no permitidas se sustituyen por su contenido.
             KeepChildNodes = true
         };
-        // Se parte de listas vacías: solo entra lo que habilitan los formatos pedidos
-        // (criterio fijo: XSS-1).
+        // Se parte de listas vacías: solo entra lo que habilitan los formatos pedidos.
         s.AllowedTags.Clear();
         // Clearing the attribute list means no attribute survives the sanitizer except href when
         // links are enabled; the styles on p, a and lists are added afterwards, outside its
@@ -113,8 +109,8 @@ public static partial class SaneadorContenido
         var cuerpo = doc.Body!;
 
         // object y embed no están en ninguna whitelist y su contenido al interior es un
-        // vector clásico (imagen//src=x onerror=...>): se retiran antes de la limpieza
-        // (criterio fijo: XSS-1). img no hay que tocarlo: se cae solo por no estar en la
+        // vector clásico (imagen//src=x onerror=...>): se retiran antes de la limpieza.
+        // img no hay que tocarlo: se cae solo por no estar en la
         // lista de formatos.
         foreach (var peligroso in cuerpo.QuerySelectorAll(
             "script,style,noscript,template,iframe,object,embed,title,textarea").ToList())
@@ -147,14 +143,13 @@ public static partial class SaneadorContenido
     }
 
     /// <summary>
-    /// ¿El HTML supera el tamaño o el nº de etiquetas máximo (criterio fijo: <b>XSS-1</b>)?
-    /// Nº de etiquetas = apariciones de '&lt;' en el texto; el tamaño se mide en caracteres
-    /// (criterio fijo: SAN-V2-E11).
+    /// ¿El HTML supera el tamaño o el nº de etiquetas máximo?
+    /// Nº de etiquetas = apariciones de '&lt;' en el texto; el tamaño se mide en caracteres.
     /// </summary>
     internal static bool DemasiadoGrande(string html) =>
         html.Length > TamanoMaximo || html.AsSpan().Count('<') > EtiquetasMaximas;
 
-    /// <summary>Protocolo de un <c>href</c>: solo <c>https://</c> y <c>mailto:</c> (criterio fijo: SAN-V2-E10).</summary>
+    /// <summary>Protocolo de un <c>href</c>: solo <c>https://</c> y <c>mailto:</c>.</summary>
     private static bool HrefPermitido(string? href)
     {
         var h = href?.Trim() ?? "";
@@ -176,12 +171,12 @@ public static partial class SaneadorContenido
     /// honesta de mostrar adónde lleva un href en texto plano.
     /// </summary>
     /// <remarks>
-    /// Devuelve vacío si el HTML excede los mismos controles de <see cref="Sanear"/>
-    /// (criterio fijo: <b>XSS-1</b>). script/style (y sus compañeros de vigilancia) se omiten por
-    /// completo, no se ignoran etiqueta a etiqueta (criterio fijo: <b>SAN-V2-A15</b>), los
+    /// Devuelve vacío si el HTML excede los mismos controles de <see cref="Sanear"/>.
+    /// script/style (y sus compañeros de vigilancia) se omiten por
+    /// completo, no se ignoran etiqueta a etiqueta, los
     /// href de esquema prohibido/relativo se emiten sin la dirección, los comentarios no
     /// aportan nada y el resultado no acaba en blanco. Más allá de
-    /// <see cref="ProfundidadMaxima"/> el recorrido es plano (criterio fijo: <b>SAN-V2-A21</b>).
+    /// <see cref="ProfundidadMaxima"/> el recorrido es plano.
     /// </remarks>
     public static string ATexto(string html)
     {
@@ -217,8 +212,8 @@ public static partial class SaneadorContenido
             sb.Append(texto);
         }
 
-        // Profundidad y recorrido se apilan juntos: el criterio fijo <b>SAN-V2-A21</b>
-        // recorre plano más allá de <see cref="ProfundidadMaxima"/> niveles, sin saltos de línea.
+        // Profundidad y recorrido se apilan juntos: más allá de <see cref="ProfundidadMaxima"/>
+        // niveles se recorre plano, sin saltos de línea.
         var pila = new Stack<(AngleSharp.Dom.INode Nodo, int Profundidad, bool Cierra)>();
         // The body is pushed as an opening entry; each element opening pushes a closing entry of
         // itself before its children, so closings run after all descendants.
@@ -232,7 +227,7 @@ public static partial class SaneadorContenido
             if (actual.Nodo is AngleSharp.Dom.IText txt)
             {
                 // Espacio en blanco entre saltos de bloque o saltos explícitos: puro
-                // formato fuente, no contenido (criterio fijo: SAN-V2-A15). El espacio
+                // formato fuente, no contenido. El espacio
                 // horizontal de verdad entre palabras sí se conserva y pesa lo mismo que
                 // en un navegador (p.ej. el que separa dos <strong> seguidos).
                 var data = Regex.Replace(txt.Data, @"\s+", " ");
@@ -248,7 +243,7 @@ public static partial class SaneadorContenido
             {
                 switch (e.LocalName)
                 {
-                    // Criterio fijo: SAN-V2-A15 — contenido de transporte/sintaxis/vigilancia:
+                    // Contenido de transporte/sintaxis/vigilancia:
                     // se omite por completo, ni comprime espacios ni se recorre a la busca.
                     case "script":
                     case "iframe":
