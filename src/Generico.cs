@@ -1,6 +1,4 @@
 using System;
-using AngleSharp.Html.Parser;
-using Ganss.Xss;
 
 namespace Zenvaren.PlantillasCorreo;
 
