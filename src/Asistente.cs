@@ -208,7 +208,7 @@ public static partial class AsistenteCorreo
         var limpia = descripcion?.Trim();
         // The length is measured after trimming. A description made only of spaces is treated as
         // missing.
-        if (string.IsNullOrEmpty(limpia) || limpia!.Length > MaxDescripcion)
+        if (string.IsNullOrEmpty(limpia) || limpia.Length > MaxDescripcion)
             return $"La descripción es obligatoria (máx. {MaxDescripcion} caracteres)";
         if (tipo == null || !Tipos.Contains(tipo)) return "Tipo no válido";
         if (tono == null || !Tonos.Contains(tono)) return "Tono no válido";

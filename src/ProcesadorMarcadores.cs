@@ -154,7 +154,7 @@ public static partial class ProcesadorMarcadores
       if (c is not ('\t' or '\n' or '\r') && (n > 0 || c > ' '))
       {
         esquema[n++] = Minuscula(c);
-        if (n == 8)
+        if (n == esquema.Length)
           break;
       }
     var e = esquema[..n];
